@@ -19,24 +19,24 @@ public static class OnlineUpdates {
         if (body==null || body.Length>4194304 || signature==null || signature.Length!=384) throw new IOException("Invalid update manifest size.");
         using (var rsa=new RSACryptoServiceProvider()) {
             rsa.PersistKeyInCsp=false;
-            rsa.FromXmlString(Encoding.UTF8.GetString(Convert.FromBase64String("")));
+            rsa.FromXmlString(Encoding.UTF8.GetString(Convert.FromBase64String(PayloadIntegrity.PublicKeyBase64)));
             if (!rsa.VerifyData(body, CryptoConfig.MapNameToOID("SHA256"), signature)) throw new CryptographicException("Update signature is invalid.");
         }
         var serializer=new JavaScriptSerializer(); serializer.MaxJsonLength=4194304;
         var m=serializer.Deserialize<PayloadManifest>(Encoding.UTF8.GetString(body));
-        Version parsed; if (m==null || m.schema!=2 || !Regex.IsMatch(m.version??"", @"^\d{1,5}(\.\d{1,5}){3}$") || !Version.TryParse(m.version,out parsed) || m.entryPoint!="Game/BribeLio.exe" || m.files==null || m.files.Count<2 || m.files.Count>10000) throw new IOException("Invalid update manifest.");
+        Version parsed; if (m==null || m.schema!=2 || !Regex.IsMatch(m.version??"", @"^\d{1,5}(\.\d{1,5}){3}$") || !Version.TryParse(m.version,out parsed) || m.entryPoint!="Game/PoolLiveGlobal.exe" || m.files==null || m.files.Count<2 || m.files.Count>10000) throw new IOException("Invalid update manifest.");
         var paths=new HashSet<string>(StringComparer.OrdinalIgnoreCase); long total=0;
         foreach (var f in m.files) {
             if (f==null || string.IsNullOrEmpty(f.path) || f.path.Contains("\\")) throw new IOException("Unsafe/duplicate update path.");
             var parts=f.path.Split('/');
-            if (parts.Any(x => x.Length==0 || x.EndsWith(".") || x.EndsWith(" ") || x.IndexOfAny(Path.GetInvalidFileNameChars())>=0) || ((!f.path.StartsWith("Game/", StringComparison.Ordinal)) && f.path!="SolmeVo.exe") || !paths.Add(f.path)) throw new IOException("Unsafe/duplicate update path.");
+            if (parts.Any(x => x.Length==0 || x.EndsWith(".") || x.EndsWith(" ") || x.IndexOfAny(Path.GetInvalidFileNameChars())>=0) || ((!f.path.StartsWith("Game/", StringComparison.Ordinal)) && f.path!="PoolLiveGlobalLauncher.exe") || !paths.Add(f.path)) throw new IOException("Unsafe/duplicate update path.");
             PayloadIntegrity.SafePath(Path.GetTempPath(), f.path);
             if (f.length<0 || f.length>8589934592L || !HashValid(f.sha256) || f.chunks==null || f.chunks.Count>4096) throw new IOException("Invalid update file.");
             long cl=0; foreach (var c in f.chunks) { if(c==null||!HashValid(c.sha256)||c.length<1||c.length>4194304||c.compressedLength<1||c.compressedLength>8388608) throw new IOException("Invalid update chunk."); cl=checked(cl+c.length); }
             if (cl!=f.length) throw new IOException("Update chunk lengths do not match file.");
             total=checked(total+f.length);
         }
-        if (total<=0 || total>12884901888L || !paths.Contains("Game/BribeLio.exe") || !paths.Contains("SolmeVo.exe")) throw new IOException("Invalid update payload.");
+        if (total<=0 || total>12884901888L || !paths.Contains("Game/PoolLiveGlobal.exe") || !paths.Contains("PoolLiveGlobalLauncher.exe")) throw new IOException("Invalid update payload.");
         return new VerifiedUpdate { Manifest = m, Body = body, Signature = signature };
     }
     private static bool HashValid(string text) { return Regex.IsMatch(text ?? "", @"^[a-fA-F0-9]{64}$"); }
@@ -108,7 +108,7 @@ public static class OnlineUpdates {
         return target;
     }
     private static void Activate(string target, string version) {
-        string exe=Path.Combine(target,"SolmeVo.exe"); var shellType=Type.GetTypeFromProgID("WScript.Shell"); dynamic shell=Activator.CreateInstance(shellType);
+        string exe=Path.Combine(target,"PoolLiveGlobalLauncher.exe"); var shellType=Type.GetTypeFromProgID("WScript.Shell"); dynamic shell=Activator.CreateInstance(shellType);
         string desktop=Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonDesktopDirectory),"BRIBELIO.lnk");
         string menu=Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonStartMenu),"Programs","BRIBELIO","BRIBELIO.lnk");
         foreach(string shortcut in new[]{desktop,menu}){Directory.CreateDirectory(Path.GetDirectoryName(shortcut));dynamic link=shell.CreateShortcut(shortcut);link.TargetPath=exe;link.WorkingDirectory=target;link.IconLocation=exe+",0";link.Save();}
