@@ -88,7 +88,7 @@ public static class OnlineUpdates {
     public static int ApplyWithConsent(string cache) {
         string self=Process.GetCurrentProcess().MainModule.FileName;
         if(cache.Contains("\"")) throw new IOException("Invalid cache path.");
-        var start=new ProcessStartInfo(self,"--apply-update \""+cache+"\""){Verb="runas",UseShellExecute=true}; using(var p=Process.Start(start)){ p.WaitForExit(); return p.ExitCode; }
+        var start=new ProcessStartInfo(self,"--apply-update \""+cache+"\""){Verb="runas",UseShellExecute=true}; try { using(var p=Process.Start(start)){ p.WaitForExit(); return p.ExitCode; } } catch(System.ComponentModel.Win32Exception declined) when(declined.NativeErrorCode==1223) { return declined.NativeErrorCode; }
     }
     public static void Apply(string cache) {
         string target=StageVerifiedVersion(cache,InstallRoot);
