@@ -123,7 +123,7 @@ public static class LauncherProgram
             if (!ok) Console.Error.WriteLine(error);
             return ok ? 0 : 2;
         }
-        string unsupported = WindowsCompatibilityV181.Check();
+        string unsupported = WindowsCompatibility.Check();
         if (unsupported != null)
         {
             MessageBox.Show(unsupported, "POOL LIVE GLOBAL - Windows requirements", MessageBoxButtons.OK, MessageBoxIcon.Warning);
@@ -136,7 +136,7 @@ public static class LauncherProgram
     }
 }
 
-public static class WindowsCompatibilityV181
+public static class WindowsCompatibility
 {
     public static bool Supported(bool x64, int build) { return x64 && build >= 19043; }
 

@@ -5,8 +5,8 @@ public sealed class CompatibilityTests
     [Fact]
     public void WindowsGateNeeds64BitBuild19043OrNewer()
     {
-        Assert.True(WindowsCompatibilityV181.Supported(true, 19043));
-        Assert.False(WindowsCompatibilityV181.Supported(true, 19042));
-        Assert.False(WindowsCompatibilityV181.Supported(false, 19045));
+        Assert.True(WindowsCompatibility.Supported(true, 19043));
+        Assert.False(WindowsCompatibility.Supported(true, 19042));
+        Assert.False(WindowsCompatibility.Supported(false, 19045));
     }
 }
