@@ -44,8 +44,7 @@ public sealed class LauncherWindow : Form
                         "The update will be installed now. You cannot play the old version.",
                         "POOL LIVE GLOBAL - Update required", MessageBoxButtons.OK, MessageBoxIcon.Information);
                     label.Text = "Downloading update files...";
-                    VerifiedUpdate pending = release;
-                    string cache = await Task.Run(() => OnlineUpdates.Download(root, pending, OnlineUpdates.OpenBlob, ReportProgress));
+                    string cache = await Task.Run(() => OnlineUpdates.Download(root, release, OnlineUpdates.OpenBlob, ReportProgress));
                     label.Text = "Installing update... approve the Windows prompt.";
                     int result = await Task.Run(() => OnlineUpdates.ApplyWithConsent(cache));
                     if (result != 0)
