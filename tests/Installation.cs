@@ -15,7 +15,7 @@ public sealed class Installation : IDisposable
         Directory.CreateDirectory(Path.Combine(folder, "Game"));
         File.Copy(typeof(PayloadIntegrity).Assembly.Location, Path.Combine(folder, "PoolLiveGlobalLauncher.exe"));
         File.WriteAllText(Path.Combine(folder, "Game", "PoolLiveGlobal.exe"), "stand-in game");
-        var data = new byte[2 * 4194304 + 1000];
+        var data = new byte[2 * Publisher.ChunkSize + 1000];
         new Random(7).NextBytes(data);
         File.WriteAllBytes(Path.Combine(folder, "Game", "data.pak"), data);
         Publisher.Publish(folder, version, site);

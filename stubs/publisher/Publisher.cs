@@ -12,7 +12,7 @@ using System.Web.Script.Serialization;
 
 public static class Publisher
 {
-    const int ChunkSize = 4 * 1024 * 1024;
+    public const int ChunkSize = 4 * 1024 * 1024;
     const string LauncherFile = "PoolLiveGlobalLauncher.exe";
 
     public static int Main(string[] args)
